@@ -36,6 +36,7 @@ namespace PostProApp
             owCmd = (overwrite ? "-y" : "-n");
             // One log file per run, named by start time; only video and audio files are logged.
             logPath = Path.Combine(ProjectSettings.baseFolder, "Logs/Log " + DateTime.Now.ToString("yyMMdd HH.mm.ss") + ".txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(logPath));
 
             // Counts every file enumerated, including skipped types, so log indexes follow
             // enumeration order.
@@ -70,9 +71,8 @@ namespace PostProApp
 
             string fPath = Path.Combine(ProjectSettings.baseFolder, metaDataPath);
             Directory.CreateDirectory(Path.GetDirectoryName(fPath));
-            // File.Copy without overwrite throws if the target exists, whatever the overwrite
-            // flag.
-            File.Copy(fs.GetOGFilePath(), fPath);
+            // Without the overwrite flag, File.Copy throws if the target exists.
+            File.Copy(fs.GetOGFilePath(), fPath, overwrite);
         }
 
         private void ExecVideo(FileSpecs fs, int fileIndex)
