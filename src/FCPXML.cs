@@ -30,8 +30,8 @@ namespace PostProApp
         public FCPXML(string fcpxml)
         {
             this.fcpxml = fcpxml;
-            baseFolder = "F:/Videos/Fentafen/Ep1";
-            baseFolderProxy = "F:/Videos/Fentafen/Proxies/Ep1";
+            baseFolder = ProjectSettings.baseFolder;
+            baseFolderProxy = ProjectSettings.baseFolderProxy;
             // The offset cache is loaded once per instance; new entries are added in memory during
             // Process and saved only after all clips are handled.
             database = XElement.Load(ProjectSettings.DatabaseXMLPath);
@@ -299,7 +299,7 @@ namespace PostProApp
             string fcpxmlText;
             using (var sw = new StringWriter())
             {
-                database.Save(sw);
+                sw.Write(database);
                 fcpxmlText = sw.ToString();
             }
 
@@ -307,13 +307,13 @@ namespace PostProApp
             WriteFile(fcpxmlText, ProjectSettings.DatabaseXMLPath);
 
             // Outputs go next to the input as name_sync.txt and name_sync.xml.
-            string fcpxmlPath = Path.GetDirectoryName(fcpxml) + "\\" + Path.GetFileNameWithoutExtension(fcpxml);
+            string fcpxmlPath = Path.Combine(Path.GetDirectoryName(fcpxml), Path.GetFileNameWithoutExtension(fcpxml));
 
 
             string outText;
             using (var sw = new StringWriter())
             {
-                fcpxmlXDoc.Save(sw);
+                sw.Write(fcpxmlXDoc);
                 outText = sw.ToString();
             }
 
