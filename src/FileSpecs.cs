@@ -70,8 +70,9 @@ namespace PostProApp
         }
 
         /// <summary>
-        /// Looks for LTC on each audio channel in turn; the first that carries it gives the timecode,
-        /// and the proxy keeps only the other channel, the camera's scratch sound
+        /// Looks for LTC in the first ten seconds of each audio channel in turn; the first that carries
+        /// it gives the timecode, and the proxy keeps only the other channel, the camera's scratch
+        /// sound
         /// </summary>
         public void ReadLTC()
         {
