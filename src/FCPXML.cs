@@ -185,9 +185,9 @@ namespace PostProApp
                                 {
                                     for (int c = 0; c < avPair.GetAChannels(); c++)
                                     {
-                                        // Start and end define the cache key together with both
-                                        // file paths, so a clip reused with the same in and out
-                                        // hits the cache.
+                                        // Channel, start and end define the cache key together
+                                        // with both file paths, so a clip reused with the same in
+                                        // and out hits the cache.
                                         int start = avPair.GetS(FrameToMS(aclip.Element("in").Value, timeBase));
                                         int end = avPair.GetE(FrameToMS(aclip.Element("out").Value, timeBase));
                                         int ret = 0;
@@ -201,7 +201,7 @@ namespace PostProApp
                                             {
                                                 foreach (XElement segment in entry.Elements("syncpoint"))
                                                 {
-                                                    if (segment.Attribute("s").Value == start.ToString() && segment.Attribute("e").Value == end.ToString())
+                                                    if (segment.Attribute("s").Value == start.ToString() && segment.Attribute("e").Value == end.ToString() && (string)segment.Attribute("c") == c.ToString())
                                                     {
                                                         alreadyComputed = true;
                                                         ret = int.Parse(segment.Attribute("r").Value);
@@ -223,7 +223,8 @@ namespace PostProApp
                                                 new XElement("syncpoint",
                                                     new XAttribute("s", start.ToString()),
                                                     new XAttribute("e", end.ToString()),
-                                                    new XAttribute("r", ret.ToString())
+                                                    new XAttribute("r", ret.ToString()),
+                                                    new XAttribute("c", c.ToString())
                                                 )
                                             );
                                             database.Add(entry);
@@ -240,8 +241,9 @@ namespace PostProApp
                                           + ";10.0; 10.0; 1.0;\n";
 
 
+                                        // Ticks: 10584000000 a frame, 5292000 a sample (2000 samples a frame).
                                         XElement nClip = new XElement("clipitem",
-                                            new XAttribute("id", $"clipitem-ppa-{ppa_ind}"),
+                                            new XAttribute("id", $"clipitem-ppa-{ppa_ind}-{c + 1}"),
                                             new XAttribute("premiereChannelType", "mono"),
                                             new XElement("masterclipid",    $"masterclip-ppa-{ppa_ind}"),
                                             new XElement("name", Path.GetFileName(avPair.AFile().GetOGFilePath())),
@@ -252,12 +254,12 @@ namespace PostProApp
                                             new XElement("end", aclip.Element("end").Value),
                                             new XElement("in", (int.Parse(aclip.Element("in").Value) + frameOffset).ToString()),
                                             new XElement("out", (int.Parse(aclip.Element("out").Value) + frameOffset).ToString()),
-                                            new XElement("pproTicksIn", ( (double.Parse(aclip.Element("in").Value) + frameOffset) * 44100 * 240000 + ret * 220500.0).ToString()),
-                                            new XElement("pproTicksOut", ( (int.Parse(aclip.Element("out").Value) + frameOffset) * 10584000000L ).ToString()),
+                                            new XElement("pproTicksIn", ( (double.Parse(aclip.Element("in").Value) + frameOffset) * 44100 * 240000 + ret * 5292000.0).ToString()),
+                                            new XElement("pproTicksOut", ( (int.Parse(aclip.Element("out").Value) + frameOffset) * 10584000000L + ret * 5292000L).ToString()),
                                             new XElement("file",
-                                                new XAttribute("id", $"file-ppa-{ppa_ind}"),
+                                                new XAttribute("id", $"file-ppa-{ppa_ind}-{c + 1}"),
                                                 new XElement("name", Path.GetFileName(avPair.AFile().GetOGFilePath())),
-                                                new XElement("pathurl", "files://localhost/" + avPair.AFile().GetOGFilePath().Replace(":", "%3a")),
+                                                new XElement("pathurl", "file://localhost/" + avPair.AFile().GetOGFilePath().Replace(":", "%3a")),
                                                 new XElement("rate", new XElement("timebase", "30"), new XElement("ntsc", true)),
                                                 new XElement("duration", (avPair.AFile().GetNumFrames() * 29.97).ToString()),
                                                 new XElement("timecode", new XElement("rate", new XElement("timebase", "30"), new XElement("ntsc", true)), new XElement("string", "00;00;00;00"), new XElement("frame", "0"), new XElement("displayformat", "DF")),
@@ -282,8 +284,8 @@ namespace PostProApp
                                 {
                                 }
 
-                                // Advanced once per matched clip, not per channel, so all channels
-                                // of a clip share the same clipitem and file ids.
+                                // Advanced once per matched clip; the clipitem and file ids add the
+                                // channel, so all channels of a clip share the master clip id.
                                 ppa_ind++;
                             }
                         }

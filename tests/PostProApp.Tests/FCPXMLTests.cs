@@ -38,6 +38,9 @@ namespace PostProApp.Tests
             Assert.Equal(5, tracks.Length);
             XElement placed = tracks[1].Element("clipitem");
             Assert.Equal(("18", "42"), (placed.Element("in").Value, placed.Element("out").Value));
+            // 18 frames and 700 samples in, 24 frames on, in ticks of 10584000000 a frame.
+            Assert.Equal(((18 * 2000 + 700) * 5292000L, (42 * 2000 + 700) * 5292000L), (long.Parse(placed.Element("pproTicksIn").Value), long.Parse(placed.Element("pproTicksOut").Value)));
+            Assert.StartsWith("file://localhost/", placed.Element("file").Element("pathurl").Value);
 
             File.Delete(Path.Combine(proxies, "S001.MOV"));
             Assert.True(new FCPXML(timeline).Process());
