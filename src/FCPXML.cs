@@ -188,8 +188,8 @@ namespace PostProApp
                                         // Channel, start and end define the cache key together
                                         // with both file paths, so a clip reused with the same in
                                         // and out hits the cache.
-                                        int start = avPair.GetS(FrameToMS(aclip.Element("in").Value, timeBase));
-                                        int end = avPair.GetE(FrameToMS(aclip.Element("out").Value, timeBase));
+                                        int start = avPair.GetStartSample(FrameToMS(aclip.Element("in").Value, timeBase));
+                                        int end = avPair.GetEndSample(FrameToMS(aclip.Element("out").Value, timeBase));
                                         int ret = 0;
 
                                         bool alreadyComputed = false;

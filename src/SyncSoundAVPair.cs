@@ -54,7 +54,7 @@ namespace PostProApp
         /// A position in the video as a sample index, no earlier than the first sample that both
         /// files cover
         /// </summary>
-        public int GetS(float ms)
+        public int GetStartSample(float ms)
         {
             return Math.Max((int)(ms * 48), Math.Max(0, -GetFrameOffset() * FileSpecs.SamplesPerFrame));
         }
@@ -63,7 +63,7 @@ namespace PostProApp
         /// A position in the video as a sample index, no later than the last sample that both files
         /// cover
         /// </summary>
-        public int GetE(float ms)
+        public int GetEndSample(float ms)
         {
             return Math.Min((int)(ms * 48), Math.Min(vfile.GetNumFrames(), afile.GetNumFrames() - GetFrameOffset()) * FileSpecs.SamplesPerFrame - 1);
         }
