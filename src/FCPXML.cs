@@ -144,7 +144,7 @@ namespace PostProApp
             // Four new tracks are always added, even when empty; a pair reporting more than four
             // channels throws out of range, which the catch below swallows after the first four
             // clips are added.
-            XElement[] nChannels = new XElement[] { CreateNewAudioTrack(), CreateNewAudioTrack(), CreateNewAudioTrack(), CreateNewAudioTrack() };
+            XElement[] newTracks = new XElement[] { CreateNewAudioTrack(), CreateNewAudioTrack(), CreateNewAudioTrack(), CreateNewAudioTrack() };
 
             // Header of the semicolon-separated sync list; each clip gives one VIDEO row on track
             // 0 and one AUDIO row per channel on tracks 1 and up.
@@ -242,7 +242,7 @@ namespace PostProApp
 
 
                                         // Ticks: 10584000000 a frame, 5292000 a sample (2000 samples a frame).
-                                        XElement nClip = new XElement("clipitem",
+                                        XElement newClip = new XElement("clipitem",
                                             new XAttribute("id", $"clipitem-ppa-{ppa_ind}-{c + 1}"),
                                             new XAttribute("premiereChannelType", "mono"),
                                             new XElement("masterclipid",    $"masterclip-ppa-{ppa_ind}"),
@@ -277,7 +277,7 @@ namespace PostProApp
                                             new XElement("labels", new XElement("label2", "Caribbean"))
                                             );
 
-                                        nChannels[c].Add(nClip);
+                                        newTracks[c].Add(newClip);
                                     }
                                 }
                                 catch (Exception)
@@ -293,20 +293,20 @@ namespace PostProApp
                 }
             }
 
-            for (int iv = 0; iv < nChannels.Length; iv++)
+            for (int iv = 0; iv < newTracks.Length; iv++)
             {
-                audioTracks.Add(nChannels[iv]);
+                audioTracks.Add(newTracks[iv]);
             }
 
-            string fcpxmlText;
+            string databaseText;
             using (var sw = new StringWriter())
             {
                 sw.Write(database);
-                fcpxmlText = sw.ToString();
+                databaseText = sw.ToString();
             }
 
             // The cache is written even if the sync outputs later fail to write.
-            WriteFile(fcpxmlText, ProjectSettings.DatabaseXMLPath);
+            WriteFile(databaseText, ProjectSettings.DatabaseXMLPath);
 
             // Outputs go next to the input as name_sync.txt and name_sync.xml.
             string fcpxmlPath = Path.Combine(Path.GetDirectoryName(fcpxml), Path.GetFileNameWithoutExtension(fcpxml));
@@ -381,7 +381,7 @@ namespace PostProApp
         /// <returns></returns>
         private XElement CreateNewAudioTrack()
         {
-            XElement nChannel = new XElement("track",
+            XElement newTrack = new XElement("track",
                             new XAttribute("TL.SQTrackAudioKeyframeStyle", "0"),
                             new XAttribute("TL.SQTrackShy", "0"),
                             new XAttribute("TL.SQTrackExpandedHeight", "25"),
@@ -399,7 +399,7 @@ namespace PostProApp
                             new XElement("outputchannelindex", "2")
                         );
 
-            return nChannel;
+            return newTrack;
         }
     }
 }

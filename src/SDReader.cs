@@ -28,7 +28,7 @@ namespace PostProApp
             // Extension match is exact and case-sensitive, so lower-case names such as .mov are
             // skipped.
             string[] extensions = { ".MOV", ".WAV", ".MP4", ".JPG", ".RAF", ".SRW", ".MP3" };
-            IEnumerable<string> srcFolder = Directory
+            IEnumerable<string> srcFiles = Directory
                 .EnumerateFiles(sourceFolder, "*.*", SearchOption.AllDirectories)
                 .Where(s => extensions.Any(ext => ext == Path.GetExtension(s)));
 
@@ -41,7 +41,7 @@ namespace PostProApp
             // Counts every file enumerated, including skipped types, so log indexes follow
             // enumeration order.
             int i = 0;
-            foreach (string fname in srcFolder)
+            foreach (string fname in srcFiles)
             {
                 FileSpecs fs = new FileSpecs(fname, false);
                 fs.PreProcess();
