@@ -123,7 +123,7 @@ namespace PostProApp
             XElement fcpxmlXDoc = XElement.Load(fcpxml);
 
             // Timeline frames are read as 24 per second, so frame 48 becomes 2000 ms.
-            float timeBase = 24;
+            float timeBase = FileSpecs.FPS;
 
             // Expects the export to have sequence/media/audio; a missing element throws before
             // anything is written.
@@ -133,7 +133,7 @@ namespace PostProApp
             // from source clipitem file id -> actual file path
             Dictionary<string, string> fileIDToPath = new Dictionary<string, string>();
 
-            IEnumerable<XElement> files = fcpxmlXDoc.Descendants("file").Select(seg => seg);
+            IEnumerable<XElement> files = fcpxmlXDoc.Descendants("file");
             foreach (XElement file in files)
             {
                 // Files without a pathurl are left out, so a clip referencing one throws
