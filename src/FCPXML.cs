@@ -52,15 +52,15 @@ namespace PostProApp
             // Iterates over every subfolder
             foreach (string dir in Directory.GetDirectories(baseFolder, "*.*", SearchOption.AllDirectories))
             {
-                // Creates a path from the local folder
-                IEnumerable<string> currentPath = Directory.EnumerateFiles(dir, "*.*", SearchOption.TopDirectoryOnly);
+                // The files directly in this folder
+                IEnumerable<string> currentFiles = Directory.EnumerateFiles(dir, "*.*", SearchOption.TopDirectoryOnly);
 
                 // The lists are rebuilt per folder, so a video is only ever paired with audio from
                 // its own folder.
                 vfiles = new List<FileSpecs>();
                 afiles = new List<FileSpecs>();
 
-                foreach (string fname in currentPath)
+                foreach (string fname in currentFiles)
                 {
                     FileSpecs fs = new FileSpecs(fname.Replace('\\', '/'), false);
 
@@ -157,10 +157,10 @@ namespace PostProApp
                 foreach (XElement aclip in atrack.Elements("clipitem"))
                 {
                     string srcFileID = aclip.Element("file").Attribute("id").Value;
-                    string[] srcFilePaths = fileIDToPath[srcFileID].Split('/');
+                    string[] srcPathSegments = fileIDToPath[srcFileID].Split('/');
                     // Only the last path segment is matched against filePaths, tying timeline
                     // clips to disk files by name alone.
-                    string srcClipFileName = srcFilePaths[srcFilePaths.Length - 1];
+                    string srcClipFileName = srcPathSegments[srcPathSegments.Length - 1];
 
                     if (filePaths.ContainsKey(srcClipFileName))
                     {
